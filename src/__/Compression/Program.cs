@@ -30,7 +30,7 @@ namespace Compression
                         //存储施工范例
                         m_DicTemplate = new Dictionary<string, List<string>>();
 
-                        string filePath = Application.StartupPath + "\\操作范例.xlsx";
+                        string filePath = Path.Combine(Application.StartupPath, "操作范例.xlsx");
 
                         //创建Excel景象App
                         Excel.Application excelApp = new Excel.ApplicationClass();
@@ -65,7 +65,7 @@ namespace Compression
                             releaseObject(workBook);
                             releaseObject(excelApp);
                         }
-                        path = Application.StartupPath + "\\Template";
+                        path = Path.Combine(Application.StartupPath, "Template");
                         if (System.IO.Directory.Exists(path))
                         {
                             DirectoryInfo fileDir = new DirectoryInfo(path);
@@ -75,7 +75,7 @@ namespace Compression
                         }
                         break;
                     case "2":
-                        path = Application.StartupPath + "\\压缩文件";
+                        path = Path.Combine(Application.StartupPath, "压缩文件");
                         if (System.IO.Directory.Exists(path))
                         {
                             Console.WriteLine("<开始合并文件>");
