@@ -83,9 +83,8 @@ namespace Microsoft.Office.Interop.Excel
         {
             get
             {
-                IXLRange used = sheet.RangeUsed();
-                return used == null ? new Range(sheet, 1, 1, 1, 1) : new Range(sheet, used.RangeAddress.FirstAddress.RowNumber,
-                    used.RangeAddress.FirstAddress.ColumnNumber, used.RangeAddress.LastAddress.RowNumber, used.RangeAddress.LastAddress.ColumnNumber);
+                IXLRangeAddress used = (sheet.RangeUsed() ?? sheet.Range(1, 1, 1, 1)).RangeAddress;
+                return new Range(sheet, used.FirstAddress.RowNumber, used.FirstAddress.ColumnNumber, used.LastAddress.RowNumber, used.LastAddress.ColumnNumber);
             }
         }
 
