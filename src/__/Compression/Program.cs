@@ -236,7 +236,7 @@ namespace Compression
                 finally
                 {
 
-                    workBook.Close(true, null, null);
+                    workBook.Close(false, null, null);
                     excelApp.Quit();
                     releaseObject(workBook);
                     releaseObject(excelApp);
