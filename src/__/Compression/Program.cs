@@ -165,7 +165,7 @@ namespace Compression
                                 {
                                     string str = (string)(firstRange.Cells[1, column] as Excel.Range).Value2;
                                     //不为空列
-                                    if (str != null || str != "")
+                                    if (str != null && str != "")
                                     {
                                         if (!m_DicTemplate[sheetName].Contains(str))
                                         {
