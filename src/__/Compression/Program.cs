@@ -250,6 +250,7 @@ namespace Compression
         private static void MergerData(FileSystemInfo[] fsis)
         {
             string mFile = string.Empty;
+            if (fsis.Length == 0) return;
             FileSystemInfo famirlyFSI = fsis[0];
             string famirlyFile = (famirlyFSI as FileInfo).FullName;
             mFile = mFile + famirlyFSI.Name.Split('_')[0];
