@@ -34,12 +34,13 @@ namespace Compression.Tests
             Save(Path.Combine(dir, "操作范例.xlsx"), ("说明", new[] { Row("说明") }),
                 ("范例", new[] { Row("序号", "工作表", "保留列"), Row(1, "数据", "姓名", "年龄"), Row(2, "空表") }));
             string[] names = { "甲", "乙" };
-            foreach (string name in names)
+            foreach (string name in names.Append("丙"))
             {
-                Save(Path.Combine(dir, "Template", name + "_数据.xlsx"),
+                // a column with no header stays; 丙 has no Index, so it fails and its original must stay as it was
+                Save(Path.Combine(dir, "Template", name + "_数据.xlsx"), new[] {
                     ("Index", new[] { Row("序号", "表名"), Row(1, "数据"), Row(2, "空表"), Row(3, "其他") }),
-                    ("数据", new[] { Row("编号", "姓名", "地址", "年龄"), Row(1, name + "一", "街", 30), Row(2, name + "二", "路", 40) }),
-                    ("空表", new[] { Row("空") }), ("其他", new[] { Row("其他") }));
+                    ("数据", new[] { Row("编号", "姓名", "地址", null, "年龄"), Row(1, name + "一", "街", "备注", 30), Row(2, name + "二", "路", "备注", 40) }),
+                    ("空表", new[] { Row("空") }), ("其他", new[] { Row("其他") }) }.Skip(name == "丙" ? 1 : 0).ToArray());
             }
 
             string output = Run("1\nq\n");
@@ -52,8 +53,12 @@ namespace Compression.Tests
                 {
                     Assert.Equal(new[] { "Index", "数据" }, book.Worksheets.Select(s => s.Name));
                     Assert.Equal("序号,表名;1,数据", Text(book.Worksheet("Index")));
-                    Assert.Equal("姓名,年龄;" + name + "一,30;" + name + "二,40", Text(book.Worksheet("数据")));
+                    Assert.Equal("姓名,年龄;" + name + "一,备注,30;" + name + "二,备注,40", Text(book.Worksheet("数据")));
                 }
+            }
+            using (var book = new XLWorkbook(Path.Combine(dir, "Template", "丙_数据.xlsx")))
+            {
+                Assert.Equal("编号,姓名,地址,年龄;1,丙一,街,备注,30;2,丙二,路,备注,40", Text(book.Worksheet("数据")));
             }
         }
 
@@ -87,6 +92,8 @@ namespace Compression.Tests
         [Fact]
         public void MenuAsksAgainAfterEveryLineUntilQ()
         {
+            // an empty 压缩文件/, as the build leaves it, merges nothing and asks again
+            Assert.Equal(2, Run("2\nq\n").Split("请输入:").Length - 1);
             Directory.Delete(Path.Combine(dir, "Template"));
             Directory.Delete(Path.Combine(dir, "压缩文件"));
 
