@@ -251,23 +251,23 @@ namespace Compression
         {
             string mFile = string.Empty;
             if (fsis.Length == 0) return;
-            FileSystemInfo famirlyFSI = fsis[0];
-            string famirlyFile = (famirlyFSI as FileInfo).FullName;
-            mFile = mFile + famirlyFSI.Name.Split('_')[0];
+            FileSystemInfo baseFSI = fsis[0];
+            string baseFile = (baseFSI as FileInfo).FullName;
+            mFile = mFile + baseFSI.Name.Split('_')[0];
 
-            string fFile = famirlyFSI.Name.Replace(mFile, "").Replace(famirlyFSI.Extension, "");
-            Excel.Application famirlyExcelApp = new Excel.ApplicationClass();
-            Excel.Workbook famirlyWorkBook = famirlyExcelApp.Workbooks.Open(famirlyFile, Type.Missing, Type.Missing,
+            string fFile = baseFSI.Name.Replace(mFile, "").Replace(baseFSI.Extension, "");
+            Excel.Application baseExcelApp = new Excel.ApplicationClass();
+            Excel.Workbook baseWorkBook = baseExcelApp.Workbooks.Open(baseFile, Type.Missing, Type.Missing,
  Type.Missing, Type.Missing, Type.Missing,
  Type.Missing, Type.Missing, Type.Missing,
  Type.Missing, Type.Missing, Type.Missing,
  Type.Missing, Type.Missing, Type.Missing);
 
 
-            famirlyWorkBook.EnableAutoRecover = false;
-            famirlyExcelApp.DisplayAlerts = false;
+            baseWorkBook.EnableAutoRecover = false;
+            baseExcelApp.DisplayAlerts = false;
 
-            Excel.Sheets famirlySheets = famirlyWorkBook.Sheets;
+            Excel.Sheets baseSheets = baseWorkBook.Sheets;
             try
             {
                 //从第二个工作簿开始
@@ -299,7 +299,7 @@ namespace Compression
 
                             Excel.Worksheet worksheet = (Excel.Worksheet)sheets[i];
                             string sheetName = worksheet.Name;
-                            Excel.Worksheet worksheet1 = (Excel.Worksheet)(famirlySheets.get_Item(sheetName));
+                            Excel.Worksheet worksheet1 = (Excel.Worksheet)(baseSheets.get_Item(sheetName));
 
 
                             Excel.Range range1 = worksheet1.UsedRange;
@@ -314,7 +314,7 @@ namespace Compression
                             Excel.Range range3 = worksheet1.get_Range(worksheet1.Cells[rowsCount, 1],
              worksheet1.Cells[rowsCount + range.Rows.Count - m_Index, range.Columns.Count]);
 
-                            famirlyWorkBook.Activate();
+                            baseWorkBook.Activate();
                             worksheet1.Select(Type.Missing);
 
                             range3.Select();
@@ -337,23 +337,23 @@ namespace Compression
                         releaseObject(excelApp);
                     }
                 }
-                famirlyFile = famirlyFile.Replace(famirlyFSI.Name.Split('_')[0], mFile + fFile) ;
-                famirlyFile = famirlyFile.Replace("压缩文件", "合并文件");
+                baseFile = baseFile.Replace(baseFSI.Name.Split('_')[0], mFile + fFile) ;
+                baseFile = baseFile.Replace("压缩文件", "合并文件");
 
-                famirlyWorkBook.SaveAs(famirlyFile, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
+                baseWorkBook.SaveAs(baseFile, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                     Type.Missing, Excel.XlSaveAsAccessMode.xlNoChange,
         Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                
                 Console.WriteLine("<合并文件结束>");
-                Console.WriteLine("合并文件保存路径为：" + famirlyFile);
+                Console.WriteLine("合并文件保存路径为：" + baseFile);
 
             }
             finally
             {
-                famirlyWorkBook.Close(false, null, null);
-                famirlyExcelApp.Quit();
-                releaseObject(famirlyWorkBook);
-                releaseObject(famirlyExcelApp);
+                baseWorkBook.Close(false, null, null);
+                baseExcelApp.Quit();
+                releaseObject(baseWorkBook);
+                releaseObject(baseExcelApp);
             }
 
         }
