@@ -214,11 +214,11 @@ namespace Compression
 
                     foreach (string sName in listNoFill)
                     {
-                        Excel.Worksheet rShteet = (Excel.Worksheet)(sheets.get_Item(sName));
-                        rShteet.Delete();
+                        Excel.Worksheet rSheet = (Excel.Worksheet)(sheets.get_Item(sName));
+                        rSheet.Delete();
                     }
 
-                    filePath = filePath.Replace(mFile, mFile + "_压缩").Replace("Template", "压缩文件"); ;
+                    filePath = filePath.Replace(mFile, mFile + "_压缩").Replace("Template", "压缩文件");
                     workBook.SaveAs(filePath, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                         Type.Missing, Excel.XlSaveAsAccessMode.xlNoChange,
         Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
