@@ -179,8 +179,8 @@ namespace Compression
                                 {
                                     int delIndex = listColumn[j] - j;
 
-                                    (worksheet.get_Range(worksheet.Cells[1, delIndex],
-                                         worksheet.Cells[worksheet.Rows.Count, delIndex]) as Excel.Range).Delete(Excel.XlDeleteShiftDirection.xlShiftToLeft);
+                                    worksheet.get_Range(worksheet.Cells[1, delIndex],
+                                         worksheet.Cells[worksheet.Rows.Count, delIndex]).Delete(Excel.XlDeleteShiftDirection.xlShiftToLeft);
 
 
                                 }
